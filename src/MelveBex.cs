@@ -432,7 +432,6 @@ namespace MelveBex
 					}
 					
 					doc.AppendChild(pivot);
-					doc.Save("c:/temp/temp.xml");
 				}
 			}
 
