@@ -1,6 +1,7 @@
-// Prints the page given (Default.aspx).
+// Prints the page given (Default.aspx), after the clicks given after it (Sort$sumbyrow ...).
 using System;
 using System.IO;
+using System.Linq;
 
 namespace Example
 {
@@ -9,7 +10,7 @@ namespace Example
 		public static void Main(string[] args)
 		{
 			string siteFolder = Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location));
-			Console.WriteLine(Host.Create(siteFolder).Render(args[0]));
+			Console.WriteLine(Host.Create(siteFolder).Render(args[0], args.Skip(1).ToArray()));
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace Tests
 		private static readonly Lazy<Host> ExampleHost = new Lazy<Host>(() => Host.Create(Site));
 		private static int pages;
 
-		private static string Render(string attributes)
+		private static string Render(string attributes, params string[] clicks)
 		{
 			string page = "Test" + Interlocked.Increment(ref pages) + ".aspx";
 			string markup = File.ReadAllText(Path.Combine(Site, "Default.aspx"));
@@ -25,7 +25,7 @@ namespace Tests
 			File.WriteAllText(Path.Combine(Site, page), markup);
 			try
 			{
-				return (ExampleHost.Value.Render(page));
+				return (ExampleHost.Value.Render(page, clicks));
 			}
 			finally
 			{
@@ -47,6 +47,17 @@ namespace Tests
 			Assert.Contains("<td>Total</td><td>2[28%]</td><td>4[57%]</td><td>1[14%]</td><td>7[100%]</td>", html);
 			Assert.Contains("<link rel=\"stylesheet\" type=\"text/css\" href=\"../src/LorlatroPivoteOne/data.css\"/>", html);
 			Assert.Equal(new[] { "Acme", "Globex", "Initech" }, Customers(html));
+		}
+
+		[Fact]
+		public void ClicksOnAColumnHeaderSortAscendingThenDescending()
+		{
+			string html = Render("", "Sort$fixedrow1");
+			Assert.Equal(new[] { "Globex", "Initech", "Acme" }, Customers(html));
+			Assert.Contains("Sort$fixedrow1&#39;)\">[a-z]</a>", html);
+			html = Render("", "Sort$fixedrow1", "Sort$fixedrow1");
+			Assert.Equal(new[] { "Acme", "Globex", "Initech" }, Customers(html));
+			Assert.Contains("Sort$fixedrow1&#39;)\">[z-a]</a>", html);
 		}
 	}
 }
