@@ -759,7 +759,8 @@ namespace MelveBex
 						{
 							lorlatroVal = String.Format("{0}", lorlatroSumm);
 						}
-					lorlatroFooterRow.Cells[lorlatroCount+1].Text = lorlatroVal;
+					if (_rightsumtitle != null && _rightsumtitle.Length > 0)
+						lorlatroFooterRow.Cells[lorlatroCount+1].Text = lorlatroVal;
 					
 				}
 				return (true);
@@ -919,7 +920,7 @@ namespace MelveBex
 						}
 					}
 				}
-				if (e.Row.RowType == DataControlRowType.DataRow)
+				if (e.Row.RowType == DataControlRowType.DataRow && _rightsumtitle != null && _rightsumtitle.Length > 0)
 				{
 					int lorlatroId = 0, lorlatroCount;
 					lorlatroCount = e.Row.Cells.Count;

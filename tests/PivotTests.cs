@@ -59,5 +59,56 @@ namespace Tests
 			Assert.Equal(new[] { "Acme", "Globex", "Initech" }, Customers(html));
 			Assert.Contains("Sort$fixedrow1&#39;)\">[z-a]</a>", html);
 		}
+
+		[Fact]
+		public void MisconfigurationShowsItsMessageInsteadOfTheTable()
+		{
+			foreach (string[] setting in new[] {
+				new[] { "sitename=\"http://localhost/sites/none\"", "Sorry, site 'http://localhost/sites/none' not found." },
+				new[] { "listname=\"Invoices\"", "Sorry, list 'Invoices' not found." },
+				new[] { "listviewname=\"Late\"", "Sorry, view 'Late' for list 'Orders' not found." },
+				new[] { "colfield=\"Region\"", "Sorry, field 'Region' not found." },
+				new[] { "rowfield=\"Notes\"", "Sorry, field 'Notes' for view 'Open and closed' not found." },
+				new[] { "xsllink=\"../src/LorlatroPivoteOne/none.xsl\"", "Sorry, but transform XML with param 'headerfixedcol' is failed. May be wrong xsl?" } })
+			{
+				string html = Render(setting[0]);
+				Assert.Contains(setting[1], html);
+				Assert.DoesNotContain("<table", html);
+			}
+		}
+
+		[Fact]
+		public void SumsShowAsValuesOrPercentsAndZerosOnlyWhenAsked()
+		{
+			string html = Render("valueshow=\"false\" zeroshow=\"true\"");
+			Assert.Contains(">Globex</a></td><td>1</td><td>1</td><td>0</td><td>28%</td>", html);
+			Assert.Contains("<td>Total</td><td>28%</td><td>57%</td><td>14%</td><td>100%</td>", html);
+			html = Render("percentshow=\"false\"");
+			Assert.Contains(">Globex</a></td><td>1</td><td>1</td><td>&nbsp;</td><td>2</td>", html);
+			Assert.Contains("<td>Total</td><td>2</td><td>4</td><td>1</td><td>7</td>", html);
+		}
+
+		[Fact]
+		public void ClearedSumTitlesLeaveOutTheSumColumnAndTheFooter()
+		{
+			string html = Render("rightsumtitle=\"\"");
+			Assert.Matches(">Acme</a></td><td>1</td><td>2</td><td>1</td>\\s*</tr>", html);
+			Assert.Matches(">Initech</a></td><td>&nbsp;</td><td>1</td><td>&nbsp;</td>\\s*</tr>", html);
+			Assert.Matches("<td>Total</td><td>2\\[28%\\]</td><td>4\\[57%\\]</td><td>1\\[14%\\]</td>\\s*</tr>", html);
+			Assert.DoesNotContain("Sorry", html);
+			html = Render("bottomsumtitle=\"\"");
+			Assert.Contains(">Acme</a></td><td>1</td><td>2</td><td>1</td><td>4[57%]</td>", html);
+			Assert.DoesNotContain("alxdpivottablefooter", html);
+			Assert.DoesNotContain("Sorry", html);
+		}
+
+		[Fact]
+		public void AUserRowFieldLinksItsHeadersAndCountsEachOfSeveralValues()
+		{
+			string html = Render("rowfield=\"Assigned To\"");
+			Assert.Contains("<a href=\"http://localhost/sites/sales/_layouts/UserDisp.aspx?id=1\">Alice</a><span><br></span><a href=\"javascript:__doPostBack(&#39;orders$ctl00&#39;,&#39;Sort$fixedrow0&#39;)\">[a-z]</a>", html);
+			Assert.Contains("UserDisp.aspx?id=2\">Bob</a>", html);
+			Assert.Contains(">Acme</a></td><td>3</td><td>2</td><td>5[62%]</td>", html);
+		}
 	}
 }
