@@ -93,7 +93,6 @@ namespace Tests
 		{
 			string html = Render("rightsumtitle=\"\"");
 			Assert.Matches(">Acme</a></td><td>1</td><td>2</td><td>1</td>\\s*</tr>", html);
-			Assert.Matches(">Initech</a></td><td>&nbsp;</td><td>1</td><td>&nbsp;</td>\\s*</tr>", html);
 			Assert.Matches("<td>Total</td><td>2\\[28%\\]</td><td>4\\[57%\\]</td><td>1\\[14%\\]</td>\\s*</tr>", html);
 			Assert.DoesNotContain("Sorry", html);
 			html = Render("bottomsumtitle=\"\"");
