@@ -843,13 +843,16 @@ namespace MelveBex
 			if (sortExpression.Contains("fixedrow"))
 			{
 				fixedrowId = System.Convert.ToInt32(sortExpression.Replace("fixedrow", ""));
-				if (sortDirection == "ascending")
+				if (_lorlatroHeaderRow.LastChild.ChildNodes[fixedrowId].Attributes["url"] != null)
 				{
-					_lorlatroGridView.Columns[fixedrowId + 1].HeaderText = "[a-z]";
-				}
-				else
-				{
-					_lorlatroGridView.Columns[fixedrowId + 1].HeaderText = "[z-a]";
+					if (sortDirection == "ascending")
+					{
+						_lorlatroGridView.Columns[fixedrowId + 1].HeaderText = "[a-z]";
+					}
+					else
+					{
+						_lorlatroGridView.Columns[fixedrowId + 1].HeaderText = "[z-a]";
+					}
 				}
 			} 
 

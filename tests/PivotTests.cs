@@ -54,10 +54,10 @@ namespace Tests
 		{
 			string html = Render("", "Sort$fixedrow1");
 			Assert.Equal(new[] { "Globex", "Initech", "Acme" }, Customers(html));
-			Assert.Contains("Sort$fixedrow1&#39;)\">[a-z]</a>", html);
+			Assert.Contains("Sort$fixedrow1&#39;)\">Open</a>", html);
 			html = Render("", "Sort$fixedrow1", "Sort$fixedrow1");
 			Assert.Equal(new[] { "Acme", "Globex", "Initech" }, Customers(html));
-			Assert.Contains("Sort$fixedrow1&#39;)\">[z-a]</a>", html);
+			Assert.Contains("Sort$fixedrow1&#39;)\">Open</a>", html);
 		}
 
 		[Fact]
@@ -108,6 +108,8 @@ namespace Tests
 			Assert.Contains("<a href=\"http://localhost/sites/sales/_layouts/UserDisp.aspx?id=1\">Alice</a><span><br></span><a href=\"javascript:__doPostBack(&#39;orders$ctl00&#39;,&#39;Sort$fixedrow0&#39;)\">[a-z]</a>", html);
 			Assert.Contains("UserDisp.aspx?id=2\">Bob</a>", html);
 			Assert.Contains(">Acme</a></td><td>3</td><td>2</td><td>5[62%]</td>", html);
+			html = Render("rowfield=\"Assigned To\"", "Sort$fixedrow0", "Sort$fixedrow0");
+			Assert.Contains("Sort$fixedrow0&#39;)\">[z-a]</a>", html);
 		}
 	}
 }
