@@ -399,9 +399,9 @@ namespace MelveBex
 
 					foreach (SPListItem row_item in lcol)
 					{
-						_fixedcol = row_item[_colfield].ToString();
+						_fixedcol = System.Convert.ToString(row_item[_colfield]);
 						_fixedcolarr = Regex.Split(_fixedcol, @";#");
-						_fixedrow = row_item[_rowfield].ToString();
+						_fixedrow = System.Convert.ToString(row_item[_rowfield]);
 						_fixedrowarr = Regex.Split(_fixedrow, @";#");
 						for (_cc = 0; _cc < _fixedcolarr.Length; _cc++)
 						{

@@ -111,5 +111,14 @@ namespace Tests
 			html = Render("rowfield=\"Assigned To\"", "Sort$fixedrow0", "Sort$fixedrow0");
 			Assert.Contains("Sort$fixedrow0&#39;)\">[z-a]</a>", html);
 		}
+
+		[Fact]
+		public void ItemsWithAnEmptyFieldAreCountedUnderAnEmptyHeader()
+		{
+			string html = Render("listviewname=\"With notes\" rowfield=\"Notes\"");
+			Assert.Contains(">Acme</a></td><td>3</td><td>1</td><td>4[57%]</td>", html);
+			html = Render("listviewname=\"With notes\" colfield=\"Notes\"");
+			Assert.Contains("<td>&nbsp;</td><td>2</td><td>2</td><td>1</td><td>5[83%]</td>", html);
+		}
 	}
 }
