@@ -445,8 +445,8 @@ namespace MelveBex
 			try
 			{
 				XsltSettings xsltsettings = new XsltSettings();
-    			xsltsettings.EnableDocumentFunction = true;
-				xsltsettings.EnableScript=true;
+    			xsltsettings.EnableDocumentFunction = false;
+				xsltsettings.EnableScript=false;
 
 				XmlUrlResolver uriresolver = new XmlUrlResolver();
 				uriresolver.Credentials = CredentialCache.DefaultNetworkCredentials;

@@ -63,18 +63,24 @@ namespace Tests
 		[Fact]
 		public void MisconfigurationShowsItsMessageInsteadOfTheTable()
 		{
+			// Scripts in the stylesheet are refused.
+			File.WriteAllText(Path.Combine(Site, "TestScript.xsl"), "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\" xmlns:msxsl=\"urn:schemas-microsoft-com:xslt\" xmlns:user=\"urn:user\">"
+				+ "<msxsl:script language=\"C#\" implements-prefix=\"user\">public string title() { return (\"Customer\"); }</msxsl:script>"
+				+ "<xsl:template match=\"/\"><fielddef title=\"{user:title()}\"/></xsl:template></xsl:stylesheet>");
 			foreach (string[] setting in new[] {
 				new[] { "sitename=\"http://localhost/sites/none\"", "Sorry, site 'http://localhost/sites/none' not found." },
 				new[] { "listname=\"Invoices\"", "Sorry, list 'Invoices' not found." },
 				new[] { "listviewname=\"Late\"", "Sorry, view 'Late' for list 'Orders' not found." },
 				new[] { "colfield=\"Region\"", "Sorry, field 'Region' not found." },
 				new[] { "rowfield=\"Notes\"", "Sorry, field 'Notes' for view 'Open and closed' not found." },
-				new[] { "xsllink=\"../src/LorlatroPivoteOne/none.xsl\"", "Sorry, but transform XML with param 'headerfixedcol' is failed. May be wrong xsl?" } })
+				new[] { "xsllink=\"../src/LorlatroPivoteOne/none.xsl\"", "Sorry, but transform XML with param 'headerfixedcol' is failed. May be wrong xsl?" },
+				new[] { "xsllink=\"TestScript.xsl\"", "Sorry, but transform XML with param 'headerfixedcol' is failed. May be wrong xsl?" } })
 			{
 				string html = Render(setting[0]);
 				Assert.Contains(setting[1], html);
 				Assert.DoesNotContain("<table", html);
 			}
+			File.Delete(Path.Combine(Site, "TestScript.xsl"));
 		}
 
 		[Fact]
