@@ -10,7 +10,6 @@ using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 using System.Net;
 using System.Xml;
 using System.Xml.Xsl;
