@@ -501,7 +501,6 @@ namespace MelveBex
 			}
 
 			XsltArgumentList xsl_arg = new XsltArgumentList();
-			string headerres;
 
 			xsl_arg.AddParam("pivotpart", string.Empty, "headerfixedcol");
 			res = TransformXmlDocument(out result, _lorlatroXmlDoc, _xsllink, xsl_arg);
@@ -665,7 +664,7 @@ namespace MelveBex
                 hyperField.DataNavigateUrlFormatString = lorlatroFieldUrl.Value + "?id={0}";
                 hyperField.SortExpression = "fixedcol";
                 hyperField.DataTextField = "fixedcol";
-                hyperField.HeaderText = headerdoc.LastChild.Attributes["title"].Value; ;
+                hyperField.HeaderText = headerdoc.LastChild.Attributes["title"].Value;
 			    _lorlatroGridView.Columns.Add(hyperField);
             }
 
